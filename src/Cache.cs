@@ -40,32 +40,38 @@ namespace Vallevan.Caching
 
         public TValue Get(TKey key)
         {
-            CacheItem<TValue> cachedItem = GetCacheItem(key);
-
-            // A missing key and an expired one both yield null; an expired entry is removed on the
-            // read that finds it.
-            if (cachedItem == null || cachedItem.IsExpired())
+            // Held across lookup and removal so a value set in between by another thread is kept.
+            lock (contentLock)
             {
-                // Lookup and removal take the lock separately, so a value set in between by
-                // another thread can be removed here.
-                Remove(key);
-                return null;
-            }
+                CacheItem<TValue> cachedItem = GetCacheItem(key);
 
-            return GetValue(cachedItem);
+                // A missing key and an expired one both yield null; an expired entry is removed on the
+                // read that finds it.
+                if (cachedItem == null || cachedItem.IsExpired())
+                {
+                    Remove(key);
+                    return null;
+                }
+
+                return GetValue(cachedItem);
+            }
         }
 
         #endregion
 
         protected override void RemoveExpiredItems()
         {
-            // Keys are collected under the lock and removed afterwards, because the dictionary
-            // cannot be changed while it is enumerated.
-            IList<TKey> itemsToRemove = GetItemsToRemove();
-            
-            foreach (TKey key in itemsToRemove)
+            // Keys are collected first and removed afterwards, because the dictionary cannot be
+            // changed while it is enumerated; the lock is held across both steps so a key set again
+            // in between is not swept away.
+            lock (contentLock)
             {
-                Remove(key);
+                IList<TKey> itemsToRemove = GetItemsToRemove();
+            
+                foreach (TKey key in itemsToRemove)
+                {
+                    Remove(key);
+                }
             }
         }
 
