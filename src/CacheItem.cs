@@ -9,7 +9,8 @@ namespace Vallevan.Caching
         TimeSpan expirationTime;
 
         /// <summary>
-        /// Set from the local clock; with Now at 12:00 and a time of 30 s this becomes 12:00:30.
+        /// Set from the UTC clock, so local time changes do not move it; with UtcNow at 12:00 and
+        /// a time of 30 s this becomes 12:00:30.
         /// </summary>
         internal DateTime AbsoluteExpiration { get; private set; }
 
@@ -19,21 +20,21 @@ namespace Vallevan.Caching
             this.expirationType = expirationType;
             this.expirationTime = expirationTime;
 
-            AbsoluteExpiration = System.DateTime.Now.Add(expirationTime);
+            AbsoluteExpiration = System.DateTime.UtcNow.Add(expirationTime);
         }
 
         public void ExtendExpirationIfSliding()
         {
             if (this.expirationType == ExpirationType.SlidingExpiration)
             {
-                this.AbsoluteExpiration = System.DateTime.Now.Add(this.expirationTime);
+                this.AbsoluteExpiration = System.DateTime.UtcNow.Add(this.expirationTime);
             }
         }
 
         public bool IsExpired()
         {
             // Strictly later: an entry read exactly at its expiry instant still counts as live.
-            return System.DateTime.Now > this.AbsoluteExpiration;
+            return System.DateTime.UtcNow > this.AbsoluteExpiration;
         }
 
         public TValue Value
