@@ -20,21 +20,21 @@ namespace Vallevan.Caching
             this.expirationType = expirationType;
             this.expirationTime = expirationTime;
 
-            AbsoluteExpiration = System.DateTime.UtcNow.Add(expirationTime);
+            AbsoluteExpiration = DateTime.UtcNow.Add(expirationTime);
         }
 
         public void ExtendExpirationIfSliding()
         {
             if (this.expirationType == ExpirationType.SlidingExpiration)
             {
-                this.AbsoluteExpiration = System.DateTime.UtcNow.Add(this.expirationTime);
+                this.AbsoluteExpiration = DateTime.UtcNow.Add(this.expirationTime);
             }
         }
 
         public bool IsExpired()
         {
             // Strictly later: an entry read exactly at its expiry instant still counts as live.
-            return System.DateTime.UtcNow > this.AbsoluteExpiration;
+            return DateTime.UtcNow > this.AbsoluteExpiration;
         }
 
         public TValue Value
